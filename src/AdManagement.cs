@@ -133,7 +133,7 @@ namespace LANDETRO.Common.UserManagement.AD
 
         private DirectoryEntry BindUsingSid(string sid)
         {
-            string directoryEntryPath = string.Format("{0}<{1}>", _basePath, sid);
+            string directoryEntryPath = string.Format("{0}<SID={1}>", _basePath, sid);
 
             return GetDirectoryEntry(directoryEntryPath);
         }

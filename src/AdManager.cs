@@ -22,6 +22,12 @@ namespace LANDETRO.Common.UserManagement.AD
         SearchOnGC = 1
     }
 
+    public enum ObjectType
+    {
+        User,
+        Group
+    }
+
     public enum DSType
     {
         AD,
