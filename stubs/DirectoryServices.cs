@@ -94,7 +94,7 @@ namespace System.DirectoryServices
 
         public string NativeGuid
         {
-            get { return string.Concat(((byte[])Properties["objectGUID"].Value).Select(b => b.ToString("x2"))); }
+            get { return string.Concat(Guid.ToByteArray().Select(b => b.ToString("x2"))); }
         }
 
         /// <summary>
