@@ -532,10 +532,12 @@ namespace LANDETRO.Common.UserManagement.AD
 
             bool validCache = false;
 
-            if (_cache.ContainsKey(cacheKey))
+            AdCacheItem cached;
+
+            if (_cache.TryGetValue(cacheKey, out cached))
             {
                 // Expired entries are dropped and looked up again.
-                if (_cache[cacheKey].ExpireDate < _calendar.Now())
+                if (cached.ExpireDate < _calendar.Now())
                 {
                     _log.Info("Removing Cache for {0} as it has Expired", cacheKey);
 
@@ -551,7 +553,7 @@ namespace LANDETRO.Common.UserManagement.AD
 
             if (validCache)
             {
-                var cacheItem = _cache[cacheKey];
+                var cacheItem = cached;
 
                 if (!cacheItem.IsValid)
                 {
