@@ -553,16 +553,14 @@ namespace LANDETRO.Common.UserManagement.AD
 
             if (validCache)
             {
-                var cacheItem = cached;
-
-                if (!cacheItem.IsValid)
+                if (!cached.IsValid)
                 {
                     _log.Info("GetAdObject({0}): Item in cache but not valid most probable has been deleted.", filter);
                 }
 
                 // The cache holds only a GUID, so each hit still binds to the directory to get
                 // current data.
-                var cachedADO = GetAdObjectByGuid(cacheItem.Guid);
+                var cachedADO = GetAdObjectByGuid(cached.Guid);
 
                 if (cachedADO != null)
                 {
@@ -578,7 +576,7 @@ namespace LANDETRO.Common.UserManagement.AD
                     _log.Info("GetAdObject({0}): The cache item was deleted - marking the item as invalid.", filter);
 
                     // mark the cache item as invalid but don't remove it yet
-                    cacheItem.IsValid = false;
+                    cached.IsValid = false;
 
                     return null;
                 }
