@@ -182,7 +182,7 @@ namespace LANDETRO.Common.UserManagement.AD
             try
             {
                 // Result is unused; the read itself is the check.
-                var a = de.Guid;
+                _ = de.Guid;
             }
             catch (Exception)
             {
@@ -882,7 +882,7 @@ namespace LANDETRO.Common.UserManagement.AD
                 _log.InfoFormat("IsMemberof({0}): ...", objectId);
                 try
                 {
-                    var a = objectDE.Guid;
+                    _ = objectDE.Guid;
                 }
                 catch (Exception)
                 {
